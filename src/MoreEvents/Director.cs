@@ -128,8 +128,54 @@ internal static class Director
 
         Plugin.Log.LogInfo($"Event {(success ? "won" : "lost")}: {e.Title}. {result}");
         active = null;
-        nextAt = runTime + Mathf.Max(20f, Plugin.SecondsBetween.Value)
-                         + UnityEngine.Random.Range(0f, Mathf.Max(0f, Plugin.RandomExtra.Value));
+        nextAt = runTime + Gap();
+    }
+
+    // The wait between events: SecondsBetween (20 at least) and up to RandomExtra more.
+    private static float Gap() => Mathf.Max(20f, Plugin.SecondsBetween.Value)
+                                + UnityEngine.Random.Range(0f, Mathf.Max(0f, Plugin.RandomExtra.Value));
+
+    /// <summary>
+    /// Runs on the host each frame: starts events when their time comes (or on the test key),
+    /// ticks the live one, and calls it off when the realm's own challenge begins.
+    /// </summary>
+    internal static void Tick()
+    {
+        if (!Game.IsServer) return;
+        var run = Game.Run;
+        if (run == null) return;
+        if (run.Pointer != runPtr)
+        {
+            Reset();
+            runPtr = run.Pointer;
+        }
+
+        var runTime = run.RunTime;
+        if (nextAt < 0f) nextAt = runTime + Gap();
+
+        if (active == null)
+        {
+            if (Pressed(Plugin.StartEventKey.Value)) StartRandom(runTime, true);
+            else if (runTime >= nextAt) StartRandom(runTime, false);
+            return;
+        }
+
+        if (Plugin.SkipDuringObjectives.Value && !startedBesideObjective && Spacing.ObjectiveRunning(runTime))
+        {
+            CallOff(runTime);
+            return;
+        }
+
+        bool? outcome;
+        try { outcome = active.Tick(Time.deltaTime); }
+        catch (Exception ex) { Plugin.Log.LogError($"{active.Title}: {ex}"); outcome = false; }
+
+        if (outcome.HasValue) Finish(outcome.Value, runTime);
+        else if (Time.unscaledTime >= nextPublish)
+        {
+            nextPublish = Time.unscaledTime + 0.5f;
+            Publish(PhaseLive, "");
+        }
     }
 
     /// <summary>

@@ -124,6 +124,32 @@ namespace MoreEvents
             }
         }
 
+        /// <summary>
+        /// On a joined player's machine: listens for the host's settings on each new connection, and warns
+        /// once when none have come some seconds after joining.
+        /// </summary>
+        static void ClientTick(NetworkManager nm)
+        {
+            var cmm = nm.CustomMessagingManager;
+            if (cmm == null) return;
+
+            if (cmm.Pointer != registeredOn)
+            {
+                handler ??= OnReceived;
+                cmm.RegisterNamedMessageHandler(messageName, handler);
+                registeredOn = cmm.Pointer;
+                joinedAt = Time.unscaledTime;
+                warnedMissing = false;
+            }
+
+            if (heardFromHost || warnedMissing || Time.unscaledTime < joinedAt + 10f) return;
+
+            if (!overriding) Begin();
+            warnedMissing = true;
+            Plugin.Log.LogWarning("The host doesn't have MoreEvents installed: no events or host settings in this game.");
+            foreach (var kv in whenHostLacksMod) Set(kv.Key, kv.Value);
+        }
+
         static void OnReceived(ulong sender, FastBufferReader reader)
         {
             try
