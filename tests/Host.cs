@@ -34,7 +34,7 @@ internal static class Host
         if (defaults == null)
         {
             System.Console.SetOut(Log);
-            File.Delete("BepInEx/config/MoreEvents.cfg");   // the plugin writes it anew
+            if (Directory.Exists("BepInEx")) Directory.Delete("BepInEx", true);   // the plugin writes its file anew
             Manager = new GameObject("NetworkManager").AddComponent<NetworkManager>();
             Manager.Port = 0;
             Config = Loader.Load(typeof(Plugin).Assembly).Config;
