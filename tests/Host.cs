@@ -80,6 +80,13 @@ internal static class Host
 
     internal static void KillAll() => Living().ForEach(h => h.RemoveHealth(h.Health, new DamageInfo(), true));
 
+    /// <summary>Spawns an enemy of the current wave as the game does, and gives its max health.</summary>
+    internal static float WaveEnemyHealth()
+    {
+        var spawner = Object.FindObjectOfType<EnemySpawner>();
+        return spawner.SpawnRandomEnemy(spawner.currentWave, Vector3.zero).GetComponent<EnemyHealthContainer>().MaxHealth;
+    }
+
     internal static List<StoreType> Offered => Object.FindObjectOfType<StoreManager>().Offered;
 
     internal static void Move(Vector3 p) => Player.transform.position = p;

@@ -80,14 +80,12 @@ public class JobTests
         StartEvent();
         Engine.Frames(10f);
         Assert.Equal("It got away: next wave's enemies have +25% health", Text("Line"));
-        var spawner = Object.FindObjectOfType<EnemySpawner>();
         Run.RunTime = 61f;
         Engine.Frame();
-        var next = spawner.SpawnRandomEnemy(spawner.currentWave, Vector3.zero).GetComponent<EnemyHealthContainer>();
-        Assert.Equal(50f, next.MaxHealth);
+        Assert.Equal(50f, WaveEnemyHealth());
         Run.RunTime = 121f;
         Engine.Frame();
-        Assert.Equal(40f, spawner.SpawnRandomEnemy(spawner.currentWave, Vector3.zero).GetComponent<EnemyHealthContainer>().MaxHealth);
+        Assert.Equal(40f, WaveEnemyHealth());
     }
 
     [Fact]
@@ -198,7 +196,6 @@ public class JobTests
         var run = Scene.BuildRun();
         run.RunTime = 61f;
         Engine.Frame();
-        var spawner = Object.FindObjectOfType<EnemySpawner>();
-        Assert.Equal(40f, spawner.SpawnRandomEnemy(spawner.currentWave, Vector3.zero).GetComponent<EnemyHealthContainer>().MaxHealth);
+        Assert.Equal(40f, WaveEnemyHealth());
     }
 }
