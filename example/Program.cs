@@ -31,8 +31,6 @@ if (!(join ? nm.StartClient() : nm.StartHost()))
 Console.WriteLine(join ? $"Joined the host at {nm.Address}:{nm.Port}." : $"Hosting a run at {nm.Address}:{nm.Port}.");
 Loader.Load(typeof(MoreEvents.Plugin).Assembly);
 
-var clock = Stopwatch.StartNew();
-var frames = 0L;
 string input;
 while ((input = Console.ReadLine()) != null)
 {
@@ -42,7 +40,8 @@ while ((input = Console.ReadLine()) != null)
         case null: break;
         case "wait":
             // Frames at 30 a second of real time, so that a host and a joined player keep pace.
-            if (frames == 0) clock.Restart();
+            var clock = Stopwatch.StartNew();
+            var frames = 0;
             for (var t = 0f; t < float.Parse(a[1]); t += Engine.FrameSeconds)
             {
                 Engine.Frame();
