@@ -27,7 +27,7 @@ namespace MoreEvents
         int segShown, iconShown;
 
         const int CircleSteps = 48;
-        readonly Vector3[] pts = new Vector3[49];
+        readonly Vector3[] pts = new Vector3[CircleSteps + 1];
 
         public Hud(System.IntPtr ptr) : base(ptr) { }
 
@@ -64,8 +64,8 @@ namespace MoreEvents
             if (s == null || !Game.Listening) return null;
 
             var age = Time.unscaledTime - Net.ReceivedAt;
-            if (s.Phase == 0 && age > 3f) return null;
-            if (s.Phase != 0 && age > 6f) return null;
+            if (s.Phase == 0 && age > StaleSeconds) return null;
+            if (s.Phase != 0 && age > ResultSeconds) return null;
             return s;
         }
 
