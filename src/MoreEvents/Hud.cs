@@ -98,8 +98,8 @@ namespace MoreEvents
             if (amount <= 0f) return;
 
             var info = new TakeDamageOnLevelUpCurseDamageInfo();
-            try { ((DamageInfo)info).Damage = amount; } catch { }
-            health.RemoveHealth(amount, (DamageInfo)info, false);
+            try { info.Damage = amount; } catch { }
+            health.RemoveHealth(amount, info, false);
         }
 
         // ---- drawing ---------------------------------------------------------------------------
