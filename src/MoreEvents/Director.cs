@@ -12,9 +12,9 @@ namespace MoreEvents;
 /// </summary>
 internal static class Director
 {
-    private const int PhaseLive = 0;
-    private const int PhaseWon = 1;
-    private const int PhaseEnded = 2;
+    internal const int PhaseLive = 0;
+    internal const int PhaseWon = 1;
+    internal const int PhaseEnded = 2;
 
     private static RunEvent active;
     private static nint runPtr;

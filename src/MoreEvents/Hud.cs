@@ -64,8 +64,8 @@ namespace MoreEvents
             if (s == null || !Game.Listening) return null;
 
             var age = Time.unscaledTime - Net.ReceivedAt;
-            if (s.Phase == 0 && age > StaleSeconds) return null;
-            if (s.Phase != 0 && age > ResultSeconds) return null;
+            if (s.Phase == Director.PhaseLive && age > StaleSeconds) return null;
+            if (s.Phase != Director.PhaseLive && age > ResultSeconds) return null;
             return s;
         }
 
@@ -77,7 +77,7 @@ namespace MoreEvents
         {
             outsideSafe = false;
             var s = Visible();
-            if (s == null || s.Phase != 0) return;
+            if (s == null || s.Phase != Director.PhaseLive) return;
 
             Marker safe = null;
             foreach (var m in s.Markers) if (m.Kind == MarkerKind.Safe) { safe = m; break; }
@@ -121,7 +121,7 @@ namespace MoreEvents
 
             // Markers are only drawn while the event runs.
             var cam = Camera.main;
-            if (cam != null && s.Phase == 0) DrawMarkers(s, cam);
+            if (cam != null && s.Phase == Director.PhaseLive) DrawMarkers(s, cam);
 
             HideUnused();
         }
@@ -131,14 +131,14 @@ namespace MoreEvents
             if (!panel.activeSelf) panel.SetActive(true);
 
             // Green/red for won/lost, the event's own accent while it runs.
-            var accent = s.Phase == 1 ? new Color(0.45f, 1f, 0.45f)
-                       : s.Phase == 2 ? new Color(1f, 0.35f, 0.3f)
+            var accent = s.Phase == Director.PhaseWon ? new Color(0.45f, 1f, 0.45f)
+                       : s.Phase == Director.PhaseEnded ? new Color(1f, 0.35f, 0.3f)
                        : s.Accent;
 
             title.color = accent;
             accentLine.color = accent;
 
-            if (s.Phase == 0)
+            if (s.Phase == Director.PhaseLive)
             {
                 title.text = s.Title.ToUpperInvariant();
                 line.text = outsideSafe ? "<color=#FF6060>Outside the safe circle! Get back in!</color>" : s.Line;
@@ -147,12 +147,12 @@ namespace MoreEvents
             }
             else
             {
-                title.text = s.Title.ToUpperInvariant() + (s.Phase == 1 ? "  COMPLETE!" : "  FAILED");
+                title.text = s.Title.ToUpperInvariant() + (s.Phase == Director.PhaseWon ? "  COMPLETE!" : "  FAILED");
                 line.text = s.Result;
                 timer.text = "";
             }
 
-            var fill = s.Phase == 0 && s.Progress >= 0f;
+            var fill = s.Phase == Director.PhaseLive && s.Progress >= 0f;
             barBg.gameObject.SetActive(fill);
             if (fill)
                 barFill.sizeDelta = new Vector2(
